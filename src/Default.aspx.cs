@@ -107,7 +107,7 @@ public partial class _Default : System.Web.UI.Page
         HSSFWorkbook book = new HSSFWorkbook();
         MemoryStream ms = new MemoryStream();
 
-        HSSFSheet sheet1 = book.CreateSheet("工廠即時用電");
+        HSSFSheet sheet1 = (HSSFSheet)book.CreateSheet("工廠即時用電");
         string BeginDateStr = txtBeginYear.Text + "/" + returnTwoWord(txtBeginMon.Text) + "/" + returnTwoWord(txtBeginDate.Text) + " " + returnTwoWord(txtBeginHr.Text) + ":00:00";
         string EndDateStr = txtEndYear.Text + "/" + returnTwoWord(txtEndMon.Text) + "/" + returnTwoWord(txtEndDate.Text) + " " + returnTwoWord(txtEndHr.Text) + ":00:00"; 
         string sqlstr = "SELECT * FROM Table_1 WHERE " + "SamplingTime > @BeginTime and " + "SamplingTime < @EndTime";
