@@ -24,6 +24,7 @@
 
 <body>
     <form id="form1" runat="server">
+        <asp:ScriptManager ID="ScriptManager1" runat="server" />
 
         <p class="auto-style1">
             <asp:Image ID="Image1" runat="server" ImageUrl="~/LANNOTRA.jpg" />

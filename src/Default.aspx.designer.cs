@@ -3,6 +3,7 @@ namespace WebQuery
     public partial class _Default
     {
         protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+        protected global::System.Web.UI.ScriptManager ScriptManager1;
         protected global::System.Web.UI.WebControls.Image Image1;
         protected global::System.Web.UI.WebControls.TextBox txtBeginYear;
         protected global::System.Web.UI.WebControls.TextBox txtBeginMon;
