@@ -46,7 +46,7 @@ public partial class _Default : System.Web.UI.Page
 
     protected string strEscape(string str)
     {
-        str = str.Replace("'", " ");
+        str = str.Replace("'", " ").Replace("\n", " ");
         return (str);
 
     }
@@ -84,8 +84,8 @@ public partial class _Default : System.Web.UI.Page
         }
         catch (Exception ebb)
         {
-            // Replacing single quotes keeps the message from closing the JavaScript string literal
-            // in the alert.
+            // Replacing single quotes and line breaks keeps the message from closing the JavaScript
+            // string literal in the alert.
             string FinSql = "alert('" + strEscape(ebb.Message.ToString()) + "');";
             ScriptManager.RegisterStartupScript(this, this.GetType(), "ALERT", FinSql, true);
         }
