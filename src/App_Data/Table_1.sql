@@ -1,0 +1,1 @@
+CREATE TABLE Table_1 (SamplingTime DATETIME NOT NULL, Value FLOAT);
