@@ -1,1 +1,1 @@
-CREATE TABLE Table_1 (SamplingTime DATETIME NOT NULL, Value FLOAT);
+CREATE TABLE Table_1 (SamplingTime DATETIME NOT NULL, Value FLOAT(53));
