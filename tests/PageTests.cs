@@ -90,7 +90,7 @@ namespace WebQuery.Tests
             Sql("RENAME TABLE Table_1 TO Table_1_away");
             try
             {
-                Assert.Contains("alert('Table  eLogger_Demo.Table_1  doesn t exist", await Search(page));
+                Assert.Matches(@"alert\('Table  eLogger_Demo\.Table_1  doesn t exist[^'\n]*'\);", await Search(page));
                 var report = await (await Post(page, "Button1", "Create Report")).Content.ReadAsByteArrayAsync();
                 Assert.Contains("alert('Connection fail!!')", Encoding.UTF8.GetString(report));
                 Assert.Equal(0, new HSSFWorkbook(new MemoryStream(report)).GetSheet("工廠即時用電").PhysicalNumberOfRows);
