@@ -54,11 +54,6 @@ public partial class _Default : System.Web.UI.Page
 
     protected void myDBinit()
     {
-        // Builds a text timestamp such as "2018/01/05 09:00:00". Month, day and hour are padded to
-        // two digits, but the year is used exactly as typed.
-        string BeginDateStr = txtBeginYear.Text + "/" + returnTwoWord(txtBeginMon.Text) + "/" + returnTwoWord(txtBeginDate.Text) + " " +returnTwoWord(txtBeginHr.Text)+":00:00";
-        string EndDateStr = txtEndYear.Text + "/" + returnTwoWord(txtEndMon.Text) + "/" + returnTwoWord(txtEndDate.Text) + " " + returnTwoWord(txtEndHr.Text) + ":00:00";
-
         // Both bounds are exclusive, so a sample taken exactly on the begin or end hour is not
         // returned.
         string sqlstr = "SELECT * FROM Table_1 WHERE " + "SamplingTime > @BeginTime and " + "SamplingTime < @EndTime";
@@ -69,6 +64,10 @@ public partial class _Default : System.Web.UI.Page
 
         try
         {
+            // Builds a text timestamp such as "2018/01/05 09:00:00". Month, day and hour are padded to
+            // two digits, but the year is used exactly as typed.
+            string BeginDateStr = txtBeginYear.Text + "/" + returnTwoWord(txtBeginMon.Text) + "/" + returnTwoWord(txtBeginDate.Text) + " " +returnTwoWord(txtBeginHr.Text)+":00:00";
+            string EndDateStr = txtEndYear.Text + "/" + returnTwoWord(txtEndMon.Text) + "/" + returnTwoWord(txtEndDate.Text) + " " + returnTwoWord(txtEndHr.Text) + ":00:00";
             SqlDataSource mydsa = new SqlDataSource();
             mydsa.ConnectionString = connetionString;
             mydsa.SelectCommand = sqlstr;
@@ -108,8 +107,6 @@ public partial class _Default : System.Web.UI.Page
         MemoryStream ms = new MemoryStream();
 
         HSSFSheet sheet1 = (HSSFSheet)book.CreateSheet("工廠即時用電");
-        string BeginDateStr = txtBeginYear.Text + "/" + returnTwoWord(txtBeginMon.Text) + "/" + returnTwoWord(txtBeginDate.Text) + " " + returnTwoWord(txtBeginHr.Text) + ":00:00";
-        string EndDateStr = txtEndYear.Text + "/" + returnTwoWord(txtEndMon.Text) + "/" + returnTwoWord(txtEndDate.Text) + " " + returnTwoWord(txtEndHr.Text) + ":00:00"; 
         string sqlstr = "SELECT * FROM Table_1 WHERE " + "SamplingTime > @BeginTime and " + "SamplingTime < @EndTime";
         string connetionString = @"Data Source=.\SQLEXPRESS;"
                   + "User ID=sa;"
@@ -123,11 +120,12 @@ public partial class _Default : System.Web.UI.Page
         SqlDataReader myReader = null;
 
         SqlCommand cmd = new SqlCommand(sqlstr, thisConnection);
-        cmd.Parameters.AddWithValue("@BeginTime", BeginDateStr);
-        cmd.Parameters.AddWithValue("@EndTime", EndDateStr);
         try
         {
-            
+            string BeginDateStr = txtBeginYear.Text + "/" + returnTwoWord(txtBeginMon.Text) + "/" + returnTwoWord(txtBeginDate.Text) + " " + returnTwoWord(txtBeginHr.Text) + ":00:00";
+            string EndDateStr = txtEndYear.Text + "/" + returnTwoWord(txtEndMon.Text) + "/" + returnTwoWord(txtEndDate.Text) + " " + returnTwoWord(txtEndHr.Text) + ":00:00"; 
+            cmd.Parameters.AddWithValue("@BeginTime", BeginDateStr);
+            cmd.Parameters.AddWithValue("@EndTime", EndDateStr);
             thisConnection.Open();
             myReader = cmd.ExecuteReader();
             var headerRow = sheet1.CreateRow(0);

@@ -66,10 +66,12 @@ namespace WebQuery.Tests
         }
 
         [Fact]
-        public async Task EmptyBoxCountsAsZero()
+        public async Task EmptyBoxCountsAsZeroAndTextAlerts()
         {
             var page = await Search(await Http.GetStringAsync(Url), "txtBeginHr", "");
             Assert.Equal(new[] { 100 }.Concat(Enumerable.Range(1, 9)), Values(page));
+            Assert.Contains("alert('Input string", await Search(page, "txtBeginMon", "x"));
+            Assert.Contains("alert('Connection fail!!')", await (await Post(page, "txtEndHr", "x", "Button1", "Create Report")).Content.ReadAsStringAsync());
         }
 
         [Fact]
