@@ -149,6 +149,7 @@ public partial class _Default : System.Web.UI.Page
         catch (Exception)
         {
             ScriptManager.RegisterStartupScript(this, this.GetType(), "ALERT", "alert('Connection fail!!')", true);
+            return;
         }
         finally
         {
@@ -165,17 +166,17 @@ public partial class _Default : System.Web.UI.Page
             }
         }
 
-        // This runs even after a failure, so the download may hold only the header or an empty
-        // sheet.
         book.Write(ms);
         // The file name comes from the server's clock at download time, not from the queried
         // range.
         string reportName = "Report_" +DateTime.Now.ToString("yyyyMMdd HH:mm:ss") +".xls";
+        Response.Clear();
         Response.AddHeader("Content-Disposition", string.Format("attachment;filename="+reportName));
         Response.BinaryWrite(ms.ToArray());
         book = null;
         ms.Close();
         ms.Dispose();
+        Response.End();
     }
     protected void btSearch_Click(object sender, EventArgs e)
     {

@@ -79,7 +79,9 @@ namespace WebQuery.Tests
         {
             var response = await Post(await Http.GetStringAsync(Url), "Button1", "Create Report");
             Assert.StartsWith("attachment;filename=Report_", response.Content.Headers.NonValidated["Content-Disposition"].ToString());
-            var sheet = new HSSFWorkbook(await response.Content.ReadAsStreamAsync()).GetSheet("工廠即時用電");
+            var report = await response.Content.ReadAsByteArrayAsync();
+            Assert.DoesNotContain("<html", Encoding.UTF8.GetString(report));
+            var sheet = new HSSFWorkbook(new MemoryStream(report)).GetSheet("工廠即時用電");
             Assert.Equal(new[] { "SamplingTime", "Value" }, sheet.GetRow(0).Cells.Select(c => c.StringCellValue));
             Assert.Equal(12, sheet.LastRowNum);
             Assert.Equal(Enumerable.Range(1, 12).Select(i => i.ToString()), Enumerable.Range(1, 12).Select(j => sheet.GetRow(j).GetCell(1).StringCellValue));
@@ -93,9 +95,9 @@ namespace WebQuery.Tests
             try
             {
                 Assert.Matches(@"alert\('Table  eLogger_Demo\.Table_1  doesn t exist[^'\n]*'\);", await Search(page));
-                var report = await (await Post(page, "Button1", "Create Report")).Content.ReadAsByteArrayAsync();
-                Assert.Contains("alert('Connection fail!!')", Encoding.UTF8.GetString(report));
-                Assert.Equal(0, new HSSFWorkbook(new MemoryStream(report)).GetSheet("工廠即時用電").PhysicalNumberOfRows);
+                var report = await Post(page, "Button1", "Create Report");
+                Assert.Contains("alert('Connection fail!!')", await report.Content.ReadAsStringAsync());
+                Assert.False(report.Content.Headers.NonValidated.Contains("Content-Disposition"));
             }
             finally
             {
