@@ -171,7 +171,7 @@ public partial class _Default : System.Web.UI.Page
         // range.
         string reportName = "Report_" +DateTime.Now.ToString("yyyyMMdd HH:mm:ss") +".xls";
         Response.Clear();
-        Response.AddHeader("Content-Disposition", string.Format("attachment;filename="+reportName));
+        Response.AddHeader("Content-Disposition", string.Format("attachment;filename=\"{0}\"", reportName));
         Response.BinaryWrite(ms.ToArray());
         book = null;
         ms.Close();

@@ -78,7 +78,7 @@ namespace WebQuery.Tests
         public async Task CreateReportSendsTheRowsAsText()
         {
             var response = await Post(await Http.GetStringAsync(Url), "Button1", "Create Report");
-            Assert.StartsWith("attachment;filename=Report_", response.Content.Headers.NonValidated["Content-Disposition"].ToString());
+            Assert.StartsWith("attachment;filename=\"Report_", response.Content.Headers.NonValidated["Content-Disposition"].ToString());
             var report = await response.Content.ReadAsByteArrayAsync();
             Assert.DoesNotContain("<html", Encoding.UTF8.GetString(report));
             var sheet = new HSSFWorkbook(new MemoryStream(report)).GetSheet("工廠即時用電");
