@@ -25,10 +25,10 @@ public partial class _Default : System.Web.UI.Page
             txtBeginMon.Text = DateTime.Now.Month.ToString("00");
             txtBeginDate.Text = DateTime.Now.Date.Day.ToString("00");
             txtBeginHr.Text = DateTime.Now.Hour.ToString("00");
-            txtEndYear.Text = DateTime.Now.Year.ToString();
-            txtEndMon.Text = DateTime.Now.Month.ToString("00");
-            txtEndDate.Text = DateTime.Now.Date.Day.ToString("00");
-            txtEndHr.Text = (DateTime.Now.Hour + 1).ToString("00");
+            txtEndYear.Text = DateTime.Now.AddHours(1).Year.ToString();
+            txtEndMon.Text = DateTime.Now.AddHours(1).Month.ToString("00");
+            txtEndDate.Text = DateTime.Now.AddHours(1).Date.Day.ToString("00");
+            txtEndHr.Text = DateTime.Now.AddHours(1).Hour.ToString("00");
 
         }
     }

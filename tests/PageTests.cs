@@ -49,7 +49,7 @@ namespace WebQuery.Tests
         {
             var page = await Http.GetStringAsync(Url);
             var now = DateTime.Now;
-            foreach (var (box, value) in new[] { ("txtBeginYear", now.Year.ToString()), ("txtBeginDate", now.Day.ToString("00")), ("txtBeginHr", now.Hour.ToString("00")), ("txtEndMon", now.Month.ToString("00")), ("txtEndHr", (now.Hour + 1).ToString("00")) })
+            foreach (var (box, value) in new[] { ("txtBeginYear", now.Year.ToString()), ("txtBeginDate", now.Day.ToString("00")), ("txtBeginHr", now.Hour.ToString("00")), ("txtEndMon", now.AddHours(1).Month.ToString("00")), ("txtEndHr", now.AddHours(1).Hour.ToString("00")) })
                 Assert.Contains($"value=\"{value}\" name=\"{box}\"", page);
             Assert.Contains("value=\"Create Report\"", page);
             foreach (Match src in Regex.Matches(page, "src=\"/?([^\"]+)\""))
