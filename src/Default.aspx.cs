@@ -8,6 +8,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.IO;
 using System.Data.SqlClient;
+using System.Configuration;
 using NPOI.HSSF.UserModel;
 
 namespace WebQuery
@@ -57,10 +58,7 @@ public partial class _Default : System.Web.UI.Page
         // Both bounds are exclusive, so a sample taken exactly on the begin or end hour is not
         // returned.
         string sqlstr = "SELECT * FROM Table_1 WHERE " + "SamplingTime > @BeginTime and " + "SamplingTime < @EndTime";
-        string connetionString = @"Data Source=.\SQLEXPRESS;"
-                 +"User ID=sa;"
-                 +"Password=YOUR_PASSWORD;"
-                  +"Database=eLogger_Demo";
+        string connetionString = ConfigurationManager.ConnectionStrings["eLogger_Demo"].ConnectionString;
 
         try
         {
@@ -108,10 +106,7 @@ public partial class _Default : System.Web.UI.Page
 
         HSSFSheet sheet1 = (HSSFSheet)book.CreateSheet("工廠即時用電");
         string sqlstr = "SELECT * FROM Table_1 WHERE " + "SamplingTime > @BeginTime and " + "SamplingTime < @EndTime";
-        string connetionString = @"Data Source=.\SQLEXPRESS;"
-                  + "User ID=sa;"
-                 + "Password=YOUR_PASSWORD;"
-                  + "Database=eLogger_Demo";
+        string connetionString = ConfigurationManager.ConnectionStrings["eLogger_Demo"].ConnectionString;
 
         SqlConnection thisConnection = new SqlConnection();
         thisConnection.ConnectionString = connetionString;
