@@ -83,7 +83,7 @@ public partial class _Default : System.Web.UI.Page
         {
             // Replacing single quotes and line breaks keeps the message from closing the JavaScript
             // string literal in the alert.
-            string FinSql = "alert('" + strEscape(ebb.Message.ToString()) + "');";
+            string FinSql = "alert('" + strEscape(ebb.Message) + "');";
             ScriptManager.RegisterStartupScript(this, this.GetType(), "ALERT", FinSql, true);
         }
 
@@ -127,7 +127,7 @@ public partial class _Default : System.Web.UI.Page
             for (int i = 0; i < myReader.FieldCount; i++)
             {
 
-                headerRow.CreateCell(i).SetCellValue(myReader.GetName(i).ToString());
+                headerRow.CreateCell(i).SetCellValue(myReader.GetName(i));
             }
 
             // Row 0 holds the column names, so data rows start at 1.
